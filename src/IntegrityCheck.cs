@@ -181,10 +181,12 @@ namespace mg_IntegrityCheck
 					if (File.Exists(String.Format("{0}GroupSystems{1}GroupSystems.xml", path_Data, pathSeparator)))
 					{
 						// The copy is not allowed to overwrite. If User/UserGroups.xml already
-						// exists it throws, and the outer catch logs it and skips the remaining
-						// moves.
-						FileCopy(String.Format("{0}GroupSystems{1}GroupSystems.xml", path_Data, pathSeparator), String.Format("{0}User{1}UserGroups.xml", path_Data, pathSeparator), false);
-						File.Delete(String.Format("{0}GroupSystems{1}GroupSystems.xml", path_Data, pathSeparator));
+						// exists the copy fails and logs, and the old file is kept: it moves into
+						// User with the rest of the folder below.
+						if (FileCopy(String.Format("{0}GroupSystems{1}GroupSystems.xml", path_Data, pathSeparator), String.Format("{0}User{1}UserGroups.xml", path_Data, pathSeparator), false))
+						{
+							File.Delete(String.Format("{0}GroupSystems{1}GroupSystems.xml", path_Data, pathSeparator));
+						}
 					}
 					
 					DirectoryCopy(path_Data + "GroupSystems", path_Data + "User");
@@ -195,8 +197,10 @@ namespace mg_IntegrityCheck
 				{
 					if (File.Exists(String.Format("{0}UserSystems{1}UserSystems.xml", path_Data, pathSeparator)))
 					{
-						FileCopy(String.Format("{0}UserSystems{1}UserSystems.xml", path_Data, pathSeparator), String.Format("{0}User{1}UserSystems.xml", path_Data, pathSeparator), false);
-						File.Delete(String.Format("{0}UserSystems{1}UserSystems.xml", path_Data, pathSeparator));
+						if (FileCopy(String.Format("{0}UserSystems{1}UserSystems.xml", path_Data, pathSeparator), String.Format("{0}User{1}UserSystems.xml", path_Data, pathSeparator), false))
+						{
+							File.Delete(String.Format("{0}UserSystems{1}UserSystems.xml", path_Data, pathSeparator));
+						}
 					}
 					
 					DirectoryCopy(path_Data + "UserSystems", path_Data + "User");
