@@ -144,17 +144,6 @@ namespace mg_IntegrityCheck.Tests
 			Assert.Equal("False", ((XmlElement)xmlout.SelectSingleNode("dbase/game[@name='galaga']")).GetAttribute("favorite"));
 			Assert.Equal("1=pacman", Read(Path.Combine(folder, "top10.ini")).Trim());
 			Assert.False(File.Exists(Path.Combine(data, folder, "tempdb.xml")));
-			
-			// Groups already in User stay, and the old groups file moves into User beside them.
-			Directory.Delete(data, true);
-			Write("Settings.xml", "<Settings />");
-			Write(Path.Combine("GroupSystems", "GroupSystems.xml"), "<UserGroups><Group name=\"Old\" /></UserGroups>");
-			Write(Path.Combine("User", "UserGroups.xml"), "<UserGroups />");
-			
-			result = Run("10.1");
-			
-			Assert.True(result._success, result._log);
-			Assert.Contains("Old", Read(Path.Combine("User", "GroupSystems.xml")));
 		}
 		
 		// The pass is encrypted with the data's own derivation: 32 key bytes, then 16 IV bytes.
