@@ -1579,7 +1579,7 @@ namespace mg_IntegrityCheck
 		}
 
 		
-		public XmlDocument TransformXML(XmlDocument sXmlPath, string sXslPath)
+		public XmlDocument TransformXML(XmlDocument xd, string sXslPath)
 		{
 			try
 			{
@@ -1601,10 +1601,10 @@ namespace mg_IntegrityCheck
 				
 				// The output shares the source NameTable, and the transform writes straight into
 				// the new document.
-				XmlDocument newXmlDoc = new XmlDocument(sXmlPath.CreateNavigator().NameTable);
+				XmlDocument newXmlDoc = new XmlDocument(xd.CreateNavigator().NameTable);
 				using (XmlWriter writer = newXmlDoc.CreateNavigator().AppendChild())
 				{
-					xslt.Transform(sXmlPath, null, writer, resolver);
+					xslt.Transform(xd, null, writer, resolver);
 				}
 				return newXmlDoc;
 			}
