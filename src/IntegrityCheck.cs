@@ -1076,7 +1076,7 @@ namespace mg_IntegrityCheck
 			foreach (string item in treeFile)
 			{
 				// Get directory path
-				string pathDir = Path.GetDirectoryName(item) + pathSeparator.ToString();
+				string pathDir = Path.GetDirectoryName(item) + pathSeparator;
 				
 				Dictionary<string, string> catverlist = new Dictionary<string, string>();
 				
