@@ -150,7 +150,7 @@ namespace mg_IntegrityCheck
 				string[] treeFile = Directory.GetFiles(path_Data);
 				string[] treeDir = Directory.GetDirectories(path_Data);
 				
-				if (treeFile.Length > 0 | treeDir.Length > 0)
+				if (treeFile.Length > 0 || treeDir.Length > 0)
 				{
 					// The backup folder is named after the old version, or "Unknown version" on
 					// install, so backups from different versions do not overwrite each other.
